@@ -57,7 +57,7 @@ namespace Braterix.Cefsharp
                 // moved two levels up to the application root and no new copy is started.
                 if (Path.GetFileName(CEFPath) == Path.GetFileName(Application.StartupPath))
                 {
-                    Environment.CurrentDirectory = Path.GetFullPath("../../");
+                    Environment.CurrentDirectory = Path.GetFullPath(Path.Combine(Application.StartupPath, "../../"));
                     return false;
                 }
                 // If the runtime library is missing from CEFPath, nothing is copied or started and
