@@ -56,8 +56,9 @@ namespace Braterix.Cefsharp.Tests
             var app = Path.Combine(temp, "app");
             foreach (var file in Directory.GetFiles(example, "*", SearchOption.AllDirectories))
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(app + file.Substring(example.Length)));
-                File.Copy(file, app + file.Substring(example.Length));
+                var target = app + file.Substring(example.Length);
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
             }
             var cef = Folder("108.4.130", "CefSharp.Core.Runtime.dll", "libcef.dll");
 
