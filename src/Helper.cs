@@ -179,10 +179,6 @@ namespace Braterix.Cefsharp
                 // without an exception, as MultiThreadedMessageLoop runs them off the UI thread.
                 Control.CheckForIllegalCrossThreadCalls = false;
 
-                // The settings must all be set before this call; the engine can be initialized
-                // only once per process.
-                IsInitialized = Cef.Initialize(settings, false);
-
                 // 程序初始化清除cookies
                 if (!string.IsNullOrEmpty(Interaction.GetSetting(Application.ProductName, "MainWindow", "deletecookies", "")) && Directory.Exists(cookiepath))
                 {
@@ -200,6 +196,10 @@ namespace Braterix.Cefsharp
                 {
                     Directory.CreateDirectory(cookiepath);
                 }
+
+                // The settings must all be set before this call; the engine can be initialized
+                // only once per process.
+                IsInitialized = Cef.Initialize(settings, false);
             }
             catch (Exception ex)
             {
