@@ -91,9 +91,10 @@ namespace Braterix.Cefsharp
                         if (args.Length != 0)
                         {
                             // Each argument is wrapped in quotes so paths with spaces survive the
-                            // relaunch; an argument that itself holds a quote is passed through
-                            // unescaped.
-                            thisProcess.StartInfo.Arguments = "\"" + string.Join("\" \"", args) + "\"";
+                            // relaunch, and its trailing backslashes are doubled so they do not
+                            // escape the closing quote; an argument that itself holds a quote is
+                            // passed through unescaped.
+                            thisProcess.StartInfo.Arguments = "\"" + string.Join("\" \"", args.Select(arg => arg + new string('\\', arg.Length - arg.TrimEnd('\\').Length))) + "\"";
                         }
                         thisProcess.StartInfo.FileName = newfileName;
                         thisProcess.StartInfo.WorkingDirectory = Application.StartupPath;
