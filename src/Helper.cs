@@ -31,12 +31,11 @@ namespace Braterix.Cefsharp
         {
             if (args.Length != 0)
             {
-                var Args = args.ToList();
-                foreach (var m in Args)
+                foreach (var arg in args)
                 {
                     // CefSharp passes these switches only to helper processes, so either prefix
                     // marks this process as a subprocess rather than the main application.
-                    if (m.StartsWith("--locales-dir-path") || m.StartsWith("--resources-dir-path"))
+                    if (arg.StartsWith("--locales-dir-path") || arg.StartsWith("--resources-dir-path"))
                     {
                         return true;
                     }
