@@ -50,7 +50,7 @@ namespace Braterix.Cefsharp
             try
             {
                 string oldPath = Path.Combine(CEFPath, "CefSharp.Core.Runtime.dll");
-                string newPath = Path.Combine(Application.StartupPath, "CEF", Path.GetFileName(CEFPath), $"CefSharp.Core.Runtime.dll");
+                string newPath = Path.Combine(Application.StartupPath, "CEF", Path.GetFileName(CEFPath), "CefSharp.Core.Runtime.dll");
                 // When the runtime folder and the startup folder share a name, this process is
                 // already the relaunched copy inside CEF\<version>, so the working directory is
                 // moved two levels up to the application root and no new copy is started.
@@ -85,7 +85,7 @@ namespace Braterix.Cefsharp
                     {
                     }
 
-                    using (Process thisProcess = new Process())
+                    using (Process newProcess = new Process())
                     {
                         if (args.Length != 0)
                         {
@@ -93,11 +93,11 @@ namespace Braterix.Cefsharp
                             // relaunch, and its trailing backslashes are doubled so they do not
                             // escape the closing quote; an argument that itself holds a quote is
                             // passed through unescaped.
-                            thisProcess.StartInfo.Arguments = "\"" + string.Join("\" \"", args.Select(arg => arg + new string('\\', arg.Length - arg.TrimEnd('\\').Length))) + "\"";
+                            newProcess.StartInfo.Arguments = "\"" + string.Join("\" \"", args.Select(arg => arg + new string('\\', arg.Length - arg.TrimEnd('\\').Length))) + "\"";
                         }
-                        thisProcess.StartInfo.FileName = newfileName;
-                        thisProcess.StartInfo.WorkingDirectory = Application.StartupPath;
-                        thisProcess.Start();
+                        newProcess.StartInfo.FileName = newfileName;
+                        newProcess.StartInfo.WorkingDirectory = Application.StartupPath;
+                        newProcess.Start();
                     }
                     // True means a new process was started from the version folder and the caller
                     // is expected to exit this one.
