@@ -182,8 +182,7 @@ namespace Braterix.Cefsharp
                 // 程序初始化清除cookies
                 if (!string.IsNullOrEmpty(Interaction.GetSetting(Application.ProductName, "MainWindow", "deletecookies", "")) && Directory.Exists(cookiepath))
                 {
-                    var Files = Directory.GetFiles(cookiepath);
-                    foreach (var item in Files)
+                    foreach (var item in Directory.GetFiles(cookiepath))
                     {
                         File.Delete(item);
                     }
